@@ -10,28 +10,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 
 partial class SetupForm : LauncherWindow {
-    public static bool NoAnimations;
-    readonly string preferencesPath;
-    readonly List<TreeNode> allNodes;
-    bool installing, utilityBusy;
-    readonly TextBox folder; readonly ModTree list; bool changingChecks; readonly TextBox description;
-    readonly Button install;
-    readonly Label status;
-    readonly Timer hoverTimer;
-    bool hoverPreview;
-    bool onlySelected, onlyRecent, filteringActive;
-    readonly Dictionary<string, bool> expandedGroups = new Dictionary<string, bool>();
-    readonly Label emptyMods;
-    string searchQuery;
-    Button selectedFilter;
-    Action updateHoverState;
-    bool gameCompatible = true;
-    string compatibilityMessage;
-    int compatibilityRequest;
-    ModpackUpdate availableUpdate;
-    Panel updatePanel;
-    Dictionary<Control, bool> updateStates;
-
     static Tuple<bool, string> ReadCompatibility(string path) {
         try {
             if (!NativeFolderPicker.IsGameFolder(path))
@@ -104,12 +82,6 @@ partial class SetupForm : LauncherWindow {
         File.WriteAllText(file, original);
         ApplyCompatibility(ReadCompatibility(root));
         if (!install.Enabled) throw new Exception("Supported game not restored");
-    }
-    async void CheckUpdates(bool manual = false) {
-        ModpackUpdate release = await Task.Run(Engine.CheckModpackUpdate);
-        if (IsDisposed || release == null) return;
-        availableUpdate = release;
-        ShowUpdatePanel();
     }
     void ShowUpdatePanel() {
         if (availableUpdate == null || installing || utilityBusy) return;
@@ -245,12 +217,6 @@ partial class SetupForm : LauncherWindow {
     }
     void ApplyPreset() { foreach (var node in allNodes) node.Checked = InPreset(node); }
 
-    static IEnumerable<TreeNode> Descendants(TreeNode node) {
-        foreach (TreeNode child in node.Nodes) {
-            yield return child;
-            foreach (TreeNode nested in Descendants(child)) yield return nested;
-        }
-    }
     void FilterMods(string query) {
         // Expansion is saved only while leaving the unfiltered view. Otherwise the fully expanded
         // filtered tree would overwrite the user's layout.

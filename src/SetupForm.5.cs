@@ -302,7 +302,7 @@ internal partial class SetupForm : LauncherWindow {
         });
         report.Anchor = AnchorStyles.Top | AnchorStyles.Left;
         StyleChannel(report, Color.FromArgb(246,215,139));
-        var logs = CompletionButton("Проблема / ідея", 295, viewportHeight - 60, 225, ExportLogs);
+        var logs = CompletionButton("Проблема / ідея", 295, viewportHeight - 60, 225, BugReportAsync);
         logs.Anchor = AnchorStyles.Top | AnchorStyles.Left;
         StyleChannel(logs, LauncherTheme.Muted);
         completion.Controls.Add(new Label {
@@ -354,14 +354,6 @@ internal partial class SetupForm : LauncherWindow {
         return font;
     }
 
-    static IEnumerable<Control> AllControls(Control root)
-    {
-        // Depth-first traversal with the root first.
-        yield return root;
-        foreach (Control child in root.Controls)
-            foreach (var descendant in AllControls(child)) yield return descendant;
-    }
-
     Action BeginUtility(string message)
     {
         // Only one install or utility may run at a time.
@@ -386,48 +378,10 @@ internal partial class SetupForm : LauncherWindow {
         };
     }
 
-    async Task<T> RunUtilityAsync<T>(string message, Func<T> job)
-    {
-        // BeginUtility runs outside the try, so if it throws, no restore is attempted; nothing has
-        // been disabled by then.
-        var restore = BeginUtility(message);
-        // The job runs on the thread pool and must not touch controls. The finally restores the UI
-        // after success or failure.
-        try { return await Task.Run(job); }
-        finally { restore(); }
-    }
-
-    async void ExportLogs()
-    {
-        LogBundle bundle;
-        // On failure the message is shown and the status and clipboard are left unchanged.
-        try { bundle = await RunUtilityAsync("Архівую модлоги...", Engine.ExportLogs); }
-        catch (Exception exception) { MessageBox.Show(exception.Message, "Помилка збереження логів"); return; }
-        status.Text = "Логи збережено: " + bundle.Destination;
-        Clipboard.SetText("Saved " + bundle.EntryCount + " logs and " + bundle.SectionCount + " sections into\r\n" + bundle.Destination);
-        MessageBox.Show("Архів для підтримки створено:" + "\r\n\r\n" + bundle.Destination + "\r\n\r\nВключено " + bundle.EntryCount + " модлогів і " + bundle.SectionCount + " розділів статусів відсутніх файлів. Надішліть цей .zip або всю теку у підтримку.", "Логи збережено", MessageBoxButtons.OK, MessageBoxIcon.Information);
-    }
-
     void OpenLink(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception) { status.Text = "Не вдалося відкрити посилання: " + url; }
-    }
-
-    async Task ClearCacheQuietly()
-    {
-        try { await RunUtilityAsync("Очищую кеш Warestatus...", delegate { return Engine.ClearCgroupsCache(folder.Text); }); }
-        catch (Exception) { throw; }
-    }
-
-    async void ClearGameCache()
-    {
-        var answer = MessageBox.Show("Буде очищено кеш Warestatus і його файли консистентності. Моди, конфіги та резервні копії будуть збережені. Продовжити?", LauncherText.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-        if (answer != DialogResult.Yes) return;
-        // The status line shows the text the cache job returns.
-        try { status.Text = await RunUtilityAsync("Очищую кеш Warestatus...", delegate { return Engine.ClearCgroupsCache(folder.Text); }); }
-        catch (Exception exception) { MessageBox.Show(exception.Message, "Помилка очищення кешу"); return; }
-        MessageBox.Show("Кеш Warestatus очищено.", LauncherText.Title);
     }
 
 }

@@ -262,7 +262,7 @@ internal partial class SetupForm : LauncherWindow {
     }
 
     void ExportLogsClick(object param0, EventArgs param1) {
-        this.ExportLogs();
+        this.BugReportAsync();
     }
 
     void FocusModList(object param0, EventArgs param1) {
@@ -286,7 +286,7 @@ internal partial class SetupForm : LauncherWindow {
     }
 
     void ClearCacheClick(object param0, EventArgs param1) {
-        this.ClearGameCache();
+        this.ClearGameCacheAsync();
     }
 
     void FindGameClick(object param0, EventArgs param1) {
@@ -302,7 +302,7 @@ internal partial class SetupForm : LauncherWindow {
     }
 
     void ClearCacheButtonClick(object param0, EventArgs param1) {
-        this.ClearGameCache();
+        this.ClearGameCacheAsync();
     }
 
     static Control SameControl(Control control) {

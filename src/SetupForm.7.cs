@@ -46,8 +46,8 @@ internal partial class SetupForm : LauncherWindow
 
 	void LeavePreview(object sender, EventArgs args) { hoverTimer.Stop(); hoverPreview = false; updateHoverState(); }
 	void LaunchSelectionChanged(object sender, EventArgs args) { ScheduleCompatibility(); }
-	void RefreshGameCompatibilityManually(object sender, EventArgs args) { if (!gameCompatible) CheckUpdates(true); }
-	void RunRegistration(object sender, EventArgs args) { CheckUpdates(false); ScheduleCompatibility(); }
+	void RefreshGameCompatibilityManually(object sender, EventArgs args) { if (!gameCompatible) CheckForUpdateAsync(true); }
+	void RunRegistration(object sender, EventArgs args) { CheckForUpdateAsync(false); ScheduleCompatibility(); }
 
 	static ModpackUpdate FetchManualUpdate()
 	{

@@ -14,7 +14,7 @@ internal partial class SetupForm
         // Snapshot each control's Enabled state first, so the finally block restores the state it
         // had, rather than enabling everything. Only direct children of the form are covered.
         Dictionary<Control, bool> stateBefore = Controls.Cast<Control>().Where(
-            (Control c) => c is Button || c is CheckBox || c is CheckedTreeView)
+            (Control c) => c is Button || c is CheckBox || c is ModTree)
             .ToDictionary((Control c) => c, (Control c) => c.Enabled);
         // The finally also runs on the early returns (nothing selected, dialog cancelled). At
         // those points nothing was disabled yet, so restoring is harmless.
@@ -22,7 +22,7 @@ internal partial class SetupForm
         {
             try
             {
-                string[] ids = SelectedNodes().Select((TreeNode n) => (string)n.Tag).ToArray();
+                string[] ids = SelectedNodes().Select(NodeId).ToArray();
                 if (ids.Length == 0)
                 {
                     LauncherNotice.ShowNotice("Вибери хоча б один мод для встановлення.", "Не вибрано жодного мода", this);
@@ -63,7 +63,7 @@ internal partial class SetupForm
                 if (clearCache)
                 {
                     status.Text = "Очищаю кеш гри…";
-                    await ClearCacheQuietly();
+                    await ClearCacheBeforeInstallAsync();
                 }
 
                 status.Text = "Встановлення…";
@@ -91,7 +91,7 @@ internal partial class SetupForm
 
                 progressBar.Value = 100;
                 status.Text = "Готово. Встановлено вибраних модів: " + ids.Length;
-                string details = string.Join("\r\n", components.Where((XElement c) => ids.Contains((string)c.Attribute("id"))).Select((XElement c) => (string)c.Attribute("title")));
+                string details = string.Join("\r\n", components.Where((XElement c) => ids.Contains((string)c.Attribute("id"))).Select(SelectedChild));
                 // Not awaited, so the result dialog does not wait for statistics to be sent.
                 ModStats.SendAsync(151, ids);
                 ShowResult(ids.Length, details, logPath);
@@ -105,7 +105,7 @@ internal partial class SetupForm
                 {
                     if (notice.ShowDialog(this) == DialogResult.Retry)
                     {
-                        CheckUpdates(true);
+                        CheckForUpdateAsync(true);
                     }
                 }
             }
