@@ -41,6 +41,7 @@ static class Program {
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            using (SplashForm splash = new SplashForm()) splash.ShowDialog();
             Application.Run(new SetupForm(null));
             return 0;
         } catch (Exception exp) {
@@ -84,7 +85,7 @@ static class UpdateRunner {
                     await Task.Run(delegate { Engine.WaitForGame(pid); });
                     string state = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Renrenor", "Modpack", "preferences.xml");
                     string[] ids = Engine.UpdateSelection(state);
-                    await Task.Run(delegate { return Engine.Install(root, ids, delegate(int percent, string message) { form.Report(65 + percent * 30 / 100, message); }, true); });
+                    await Task.Run(delegate { return Engine.Install(root, ids, true, new Progress<Tuple<int, string>>(delegate(Tuple<int, string> report) { form.Report(65 + report.Item1 * 30 / 100, report.Item2); })); });
                     form.Report(96, "Оновлюю копію оновлювача…");
                     try { await Task.Run(delegate { Engine.SaveUpdater(root); }); } catch (Exception) { }
                     form.Report(100, "Готово: Модпак GarmeTix 0.0.45. Запускаю гру…");

@@ -378,9 +378,10 @@ internal partial class SetupForm : LauncherWindow
         if (!cleanPrevious) throw new Exception("Cleanup toggle on failed");
     }
     /// <summary>
-    /// The callers below use this instead of Visible.
+    /// The callers below use this instead of Visible. Mono has no GetState and keeps the flag in
+    /// its is_visible field.
     /// </summary>
-    private static bool OwnVisible(Control control) { return (bool)typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(control, new object[] { 0x0002 }); }
+    private static bool OwnVisible(Control control) { var state = typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); return state != null ? (bool)state.Invoke(control, new object[] { 0x0002 }) : (bool)typeof(Control).GetField("is_visible", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(control); }
     public void TestExpertReview()
     {
         TreeNode clickedMod = allNodes.First(delegate (TreeNode item) { return ((XElement)item.Tag).Elements("preview").Count() > 1; });

@@ -103,9 +103,9 @@ internal partial class SetupForm : LauncherWindow
         throw new Exception("Reset filters must preserve selection");
       list.SelectedNode=sight;
       var badges=picture.Parent.Controls.OfType<PillBadge>().ToArray();
-      // Reads the badge's internal state flag 2 through reflection instead of Visible, and fails
-      // if any badge has that flag set while the sight is previewed.
-      if(badges.Any(badge=>(bool)typeof(Control).GetMethod("GetState",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(badge,new object[]{2})))
+      // Reads the badge's own visibility instead of Visible, and fails if any badge is shown
+      // while the sight is previewed.
+      if(badges.Any(OwnVisible))
         throw new Exception("Retired INQ sight mode pills shown for GarmeTix sight");
       sight.Checked=false; }
 

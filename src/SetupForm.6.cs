@@ -140,12 +140,13 @@ internal partial class SetupForm : LauncherWindow {
         XElement c = list.SelectedNode == null ? null : list.SelectedNode.Tag as XElement;
         if (c != null) {
             // A component without a description shows only its name.
-            description.Text = (string)c.Attribute("name") + "\r\n" + ((string)c.Attribute("description") ?? "");
+            description.Text = (string)c.Attribute("name") + "\r\n" + CreditDescription(c);
             previews = c.Elements("preview").ToList();
         } else {
             description.Text = "Познач тему, щоб вибрати всі її моди. Тему можна розгорнути або згорнути.";
             previews = new List<XElement>();
         }
+        foreach (PillBadge badge in picture.Parent.Controls.OfType<PillBadge>()) { badge.Text = c == null ? "" : ModLabels(c); badge.Visible = badge.Text.Length > 0; }
         previewIndex = 0; ShowPicture();
     }
 
