@@ -268,7 +268,7 @@ internal static class Engine
     {
         string updater = Path.Combine(root, "modpack-updater", "LazerModsUpdater.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(updater));
-        File.Copy(Assembly.GetEntryAssembly().Location, updater, true);
+        File.Copy(Assembly.GetExecutingAssembly().Location, updater, true);
     }
 
     public static void RelaunchGame(string root)

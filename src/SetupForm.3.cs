@@ -154,7 +154,11 @@ internal partial class SetupForm : LauncherWindow
     {
         try
         {
-            string picked = NativeFolderPicker.Pick(this, folder.Text);
+            string picked;
+            // The Windows folder dialog aborts the Mono runtime, so elsewhere the program's own
+            // folder dialog is used.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) picked = NativeFolderPicker.Pick(this, folder.Text);
+            else using (GameFolderDialog dialog = new GameFolderDialog(folder.Text)) picked = dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
             // Null means the user cancelled the dialog; the folder is left unchanged.
             if (picked == null) return;
             if (!NativeFolderPicker.IsGameFolder(picked))
