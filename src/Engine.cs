@@ -305,6 +305,9 @@ internal static class Engine
             SavePreferences(Path.Combine(temp, "main.xml"), new string[0], root);
             using (SetupForm form = new SetupForm(Path.Combine(temp, "main.xml")))
             {
+                // A newer build in the live catalog would open its overlay over the window under
+                // test, so the automatic check that showing the window starts finds one running.
+                typeof(SetupForm).GetField("checkingUpdates", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
                 form.TestCompatibilityGate(root);
                 form.TestFolderFocus(root);
                 form.Opacity = 0;

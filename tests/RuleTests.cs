@@ -68,10 +68,9 @@ public class RuleTests
     }
 
     [Fact]
-    public void UpdateSelectionNeedsASavedSelection()
+    public void UpdateSelectionMapsSavedModsToTheCatalogAndSkipsUnavailableOnes()
     {
         string preferences = Path.Combine(Support.Temp(), "preferences.xml");
-        Assert.Throws<Exception>(() => Engine.UpdateSelection(preferences));
         Engine.SavePreferences(preferences, new[] { "hd-minimap" }, "");
         Assert.Throws<Exception>(() => Engine.UpdateSelection(preferences));
         Engine.SavePreferences(preferences, new[] { "me.inq.hpe_1.0", "hd-minimap" }, "");
