@@ -225,8 +225,7 @@ internal static class Engine
                 foreach (string file in Conflicts(root, ids)) File.Delete(file);
             }
             XElement[] files = Selected(ids).Elements("file").ToArray();
-            XElement state = new XElement("state", new XAttribute("packBuild", ModpackUpdates.CurrentBuild), new XAttribute("gameBuild", SupportedVersion),
-                Selected(ids).Select(c => new XElement("mod", new XAttribute("id", (string)c.Attribute("id")))));
+            XElement state = new XElement("state", new XAttribute("packBuild", ModpackUpdates.CurrentBuild));
             for (int i = 0; i < files.Length; i++)
             {
                 string path = (string)files[i].Attribute("path");

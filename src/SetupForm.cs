@@ -254,9 +254,7 @@ internal partial class SetupForm : LauncherWindow
             foreach (TreeNode node in allNodes.Where(node => keys.Contains(Engine.SelectionKey(NodeId(node))))) node.Checked = true;
             folder.Text = savedFolder ?? "";
         }
-        FitTreeRows();
         ModSelected(list, null);
-        ScheduleCompatibility();
     }
 
     /// <summary>
