@@ -256,7 +256,8 @@ internal static class Engine
     public static void WaitForGame(int pid)
     {
         if (pid <= 0) return;
-        try { using (Process game = Process.GetProcessById(pid)) game.WaitForExit(); }
+        // Polled: under Mono WaitForExit returns at once for a process that is not a child of this one.
+        try { using (Process game = Process.GetProcessById(pid)) while (!game.HasExited) Thread.Sleep(250); }
         catch (ArgumentException) { }
     }
 

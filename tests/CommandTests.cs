@@ -50,7 +50,12 @@ public class CommandTests
         Saved("hide-server", "tweakerSkyStarry");
         string game = Support.Game(), output;
         int before = LogLength;
-        Assert.Equal(0, Support.Wait(Support.Run("--silent-install --game \"" + game + "\" --quiet --no-launch"), out output));
+        // The game with that id is not the program's child: it must still wait until it has ended.
+        using (Process waited = Process.Start("sleep", "5"))
+        {
+            Assert.Equal(0, Support.Wait(Support.Run("--silent-install --game \"" + game + "\" --quiet --no-launch --wait-pid " + waited.Id), out output));
+            Assert.True(waited.HasExited, "installed while the game was running");
+        }
         Assert.Equal(new[] { "hide-server.wotmod", "tweakerSkyStarry.wotmod" }, Directory.GetFiles(Path.Combine(game, "mods", "2.4.1.0")).Select(Path.GetFileName).OrderBy(name => name));
         Assert.Equal("151", (string)XDocument.Load(Path.Combine(game, "wot-modpack-state.xml")).Root.Attribute("packBuild"));
         Assert.True(File.Exists(Path.Combine(game, "modpack-updater", "LazerModsUpdater.exe")));
