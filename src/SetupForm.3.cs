@@ -138,6 +138,7 @@ internal partial class SetupForm : LauncherWindow
         // Closed event. The fonts also stay alive until that event has finished.
         popup.Closed += delegate (object sender, ToolStripDropDownClosedEventArgs e)
         {
+            LauncherTheme.ReleaseKeyboard(popup);
             BeginInvoke(new Action(delegate
             {
                 popup.Dispose();

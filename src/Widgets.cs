@@ -312,6 +312,7 @@ class LauncherCombo : LauncherButton
    // ListBox may receive a final focus/layout message when the ToolStrip
    // host is still active; disposing synchronously in Closed leaves those
    // destructors without a valid control handle.
+   LauncherTheme.ReleaseKeyboard(popup);
    if (IsHandleCreated && !IsDisposed) BeginInvoke((Action) delegate {if (ReferenceEquals(activePopup, popup)) activePopup = null; popup.Dispose();});
   };
   popup.Show(this, new Point(0, Height));

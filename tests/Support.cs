@@ -62,6 +62,18 @@ static class Support
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
     }
 
+    /// <summary>
+    /// Posts a typed character to the control through the message queue, as a key press arrives
+    /// (Mono's XplatUI; SendKeys types nothing under Mono here).
+    /// </summary>
+    public static void Type(Control control, char key)
+    {
+        Assembly forms = typeof(Control).Assembly;
+        Type msg = forms.GetType("System.Windows.Forms.Msg");
+        forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null)
+            .Invoke(null, new object[] { control.Handle, Enum.ToObject(msg, 0x0102), (IntPtr)key, IntPtr.Zero });
+    }
+
     public static Button Button(Control owner, string text)
     {
         return owner.Controls.OfType<Button>().First(button => button.Text.StartsWith(text));

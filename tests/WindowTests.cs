@@ -289,20 +289,38 @@ public class WindowTests
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
     }
 
+    /// <summary>
+    /// Chooses a row of the combo's drop-down list as a click on that row does.
+    /// </summary>
+    static void Choose(LauncherCombo combo, int index)
+    {
+        Support.Click(combo);
+        ListBox list = (ListBox)((ToolStripControlHost)Support.Field<ToolStripDropDown>(combo, "activePopup").Items[0]).Control;
+        list.SelectedIndex = index;
+        typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+    }
+
     static Func<Form, DialogResult> Report(string kind, string text, string screenshot, string archive)
     {
+        int waits = 0;
         return dialog =>
         {
             ProblemReportDialog report = dialog as ProblemReportDialog;
             if (report != null)
             {
-                Support.Field<LauncherCombo>(report, "kind").SelectedIndex = kind == "Проблема" ? 0 : 1;
-                Support.Field<HintTextBox>(report, "input").Text = text;
-                Support.Field<LauncherCombo>(report, "mode").SelectedIndex = 2;
+                HintTextBox input = Support.Field<HintTextBox>(report, "input");
+                // A later tick saves, once the key typed after the choices has gone through the
+                // dialog's own message loop; a key that never arrives cancels after three seconds.
+                if (input.Text != "") return input.Text.EndsWith(".") ? DialogResult.OK : ++waits > 20 ? DialogResult.Cancel : DialogResult.None;
+                Choose(Support.Field<LauncherCombo>(report, "kind"), kind == "Проблема" ? 0 : 1);
+                if (kind == "Проблема") Choose(Support.Field<LauncherCombo>(report, "mode"), 2);
+                input.Text = text;
+                input.Select(text.Length, 0);
+                Support.Type(input, '.');
                 Button attach = report.Controls.OfType<Button>().Single(button => button.Text.StartsWith("＋"));
                 typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(attach, new object[] {
                     new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { screenshot }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
-                return report.Controls.OfType<Button>().Single(button => button.DialogResult == DialogResult.OK).Enabled ? DialogResult.OK : DialogResult.Cancel;
+                return report.Controls.OfType<Button>().Single(button => button.DialogResult == DialogResult.OK).Enabled ? DialogResult.None : DialogResult.Cancel;
             }
             ComboBox name = dialog.Controls.OfType<ComboBox>().FirstOrDefault(box => box.Text.EndsWith(".zip"));
             if (name == null) return DialogResult.OK;
@@ -329,7 +347,7 @@ public class WindowTests
             using (ZipArchive zip = ZipFile.OpenRead(problem))
             {
                 Assert.Equal(new[] { "python.log", "Опис-проблеми.txt", "Скриншот.png", "Опис-збірки.txt" }, zip.Entries.Select(entry => entry.FullName));
-                using (StreamReader reader = new StreamReader(zip.GetEntry("Опис-проблеми.txt").Open())) Assert.Equal("Режим: Випадковий бій\r\n\r\nЗависає після бою", reader.ReadToEnd());
+                using (StreamReader reader = new StreamReader(zip.GetEntry("Опис-проблеми.txt").Open())) Assert.Equal("Режим: Випадковий бій\r\n\r\nЗависає після бою.", reader.ReadToEnd());
             }
             Assert.True(Support.Until(() => form.Controls.OfType<ModTree>().Single().Enabled));
             using (Dialogs dialogs = new Dialogs(Report("Ідея", "Додати міні-карту", screenshot, idea)))
