@@ -92,7 +92,7 @@ partial class SetupForm : LauncherWindow {
         ModpackUpdate release = availableUpdate;
         // The snapshot is taken before the new panel is added, so the overlay itself is never
         // disabled or later restored.
-        updateStates = Controls.Cast<Control>().ToDictionary(control => control, control => control.Enabled);
+        updateStates = Controls.Cast<Control>().ToDictionary(control => control, OwnEnabled);
         foreach (Control control in updateStates.Keys) control.Enabled = false;
         updatePanel = new Panel { Dock = DockStyle.Fill, BackColor = LauncherTheme.Panel };
         Controls.Add(updatePanel); updatePanel.BringToFront();

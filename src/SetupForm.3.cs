@@ -386,7 +386,13 @@ internal partial class SetupForm : LauncherWindow
     /// The callers below use this instead of Visible. Mono has no GetState and keeps the flag in
     /// its is_visible field.
     /// </summary>
-    private static bool OwnVisible(Control control) { var state = typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); return state != null ? (bool)state.Invoke(control, new object[] { 0x0002 }) : (bool)typeof(Control).GetField("is_visible", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(control); }
+    private static bool OwnVisible(Control control) { return OwnState(control, 0x0002, "is_visible"); }
+    /// <summary>
+    /// A control's own Enabled setting: under Mono a modal dialog disables its owner form, and
+    /// Enabled then reads false for every child. Mono keeps the flag in its is_enabled field.
+    /// </summary>
+    private static bool OwnEnabled(Control control) { return OwnState(control, 0x0004, "is_enabled"); }
+    private static bool OwnState(Control control, int flag, string monoField) { var state = typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); return state != null ? (bool)state.Invoke(control, new object[] { flag }) : (bool)typeof(Control).GetField(monoField, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(control); }
     public void TestExpertReview()
     {
         TreeNode clickedMod = allNodes.First(delegate (TreeNode item) { return ((XElement)item.Tag).Elements("preview").Count() > 1; });

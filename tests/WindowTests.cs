@@ -189,6 +189,14 @@ public class WindowTests
                 Support.Click(status);
                 Assert.True(Support.Until(() => dialogs.Seen.Any(text => text.Contains("Не вдалося перевірити оновлення"))));
             }
+            // Opened again while a dialog is open, the notice still gives the window back on close.
+            using (new Dialogs(dialog => { Support.Click(Support.Button(form, "Оновлення 0.0.46")); return DialogResult.OK; }))
+            {
+                Support.Click(status);
+                Assert.True(Support.Until(() => Support.Field<Panel>(form, "updatePanel").Visible));
+            }
+            Support.Click(Support.Field<Panel>(form, "updatePanel").Controls[0].Controls.OfType<Button>().Single(button => button.Text.StartsWith("Пізніше")));
+            Assert.True(form.Controls.OfType<ModTree>().Single().Enabled && Support.Field<TextBox>(form, "folder").Enabled && form.Controls.OfType<HintTextBox>().Single().Enabled);
         }
     }
 
