@@ -58,7 +58,10 @@ internal partial class SetupForm : LauncherWindow {
         bool groupNode = args.Node.Tag == null && args.Node.Parent == null;
         // Rows must never expose Windows' white default as a background.
         Color backColor = selected ? Color.FromArgb(33, 30, 23) : (ReferenceEquals(list.HoverNode, args.Node) ? LauncherTheme.Secondary : (groupNode ? Color.FromArgb(18, 20, 24) : list.BackColor));
-        Rectangle row = new Rectangle(args.Node.Bounds.Left, args.Bounds.Top, Math.Max(1, list.ClientSize.Width - args.Node.Bounds.Left), list.ItemHeight);
+        // Mono's ClientSize takes in the vertical scroll bar; its ViewportRectangle leaves it out.
+        var viewport = typeof(TreeView).GetProperty("ViewportRectangle", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        int right = viewport != null ? ((Rectangle)viewport.GetValue(list)).Right : list.ClientSize.Width;
+        Rectangle row = new Rectangle(args.Node.Bounds.Left, args.Bounds.Top, Math.Max(1, right - args.Node.Bounds.Left), list.ItemHeight);
         // The fill starts at x = 0 across the whole client width, so the indent area gets the row
         // colour too.
         using (SolidBrush background = new SolidBrush(backColor)) args.Graphics.FillRectangle(background, 0, args.Bounds.Top, list.ClientSize.Width, list.ItemHeight);
@@ -93,7 +96,7 @@ internal partial class SetupForm : LauncherWindow {
         row.X += 10; row.Width = Math.Max(1, row.Width - 10);
         if (args.Node.Tag == null) {
             string count = GroupCount(args.Node);
-            Rectangle countBounds = new Rectangle(list.ClientSize.Width - 65, args.Bounds.Top, 55, list.ItemHeight);
+            Rectangle countBounds = new Rectangle(right - 65, args.Bounds.Top, 55, list.ItemHeight);
             TextRenderer.DrawText(args.Graphics, count, list.Font, countBounds, LauncherTheme.Muted, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
             row.Width = Math.Max(1, countBounds.Left - row.Left - 10);
         }
@@ -103,7 +106,7 @@ internal partial class SetupForm : LauncherWindow {
         if (stateBadge.Length > 0 && TextRenderer.MeasureText(args.Node.Text, font).Width + 110 < row.Width) {
             using (Font badgeFont = new Font("Segoe UI", 7.5f, FontStyle.Bold)) {
                 int width = TextRenderer.MeasureText(stateBadge, badgeFont).Width + 12, height = 20;
-                Rectangle pill = new Rectangle(list.ClientSize.Width - width - 14, args.Bounds.Top + (list.ItemHeight - height) / 2, width, height);
+                Rectangle pill = new Rectangle(right - width - 14, args.Bounds.Top + (list.ItemHeight - height) / 2, width, height);
                 // The text row is shortened to end 10 px before the pill.
                 row.Width = Math.Max(1, pill.Left - row.Left - 10);
                 SmoothingMode badgeSmoothing = args.Graphics.SmoothingMode;
@@ -150,12 +153,16 @@ internal partial class SetupForm : LauncherWindow {
         previewIndex = 0; ShowPicture();
     }
 
+    // A filter leaves nodes out of the tree, and their changes raise no AfterCheck, so the
+    // filtered list and the counts are rebuilt here.
     void PresetClick(object param0, EventArgs param1) {
         ApplyPreset();
+        if (filteringActive) FilterMods(searchQuery);
     }
 
     void ClearSelectionClick(object param0, EventArgs param1) {
         foreach (TreeNode n in allNodes) n.Checked = false;
+        if (filteringActive) FilterMods(searchQuery);
     }
 
     static bool IsSightComponent(TreeNode n) {

@@ -122,6 +122,16 @@ public class WindowTests
             Support.Click(Support.Button(form, "Набір GarmeTix"));
             Assert.Contains("garmetix-sight", Checked(form));
             Assert.DoesNotContain("tweakerSkyStarry.wotmod", Checked(form));
+            // The buttons also change mods that a filter keeps out of the tree.
+            HintTextBox search = form.Controls.OfType<HintTextBox>().Single();
+            search.Text = "HP";
+            Support.Click(Support.Button(form, "Очистити вибір"));
+            Assert.Equal("Встановити", Support.Field<Button>(form, "install").Text);
+            search.Text = "";
+            Support.Click(Support.Button(form, "Лише вибрані 0"));
+            Support.Click(Support.Button(form, "Набір GarmeTix"));
+            Assert.False(Support.Field<Label>(form, "emptyMods").Visible);
+            Assert.Equal("Встановити " + SetupForm.ModCount(Checked(form).Length), Support.Field<Button>(form, "install").Text);
         }
     }
 
