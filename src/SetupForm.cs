@@ -136,11 +136,15 @@ internal partial class SetupForm : LauncherWindow
         history.Text = Engine.ChangeLog;
         card.Controls.AddRange(new Control[] { labels, picture, previewLabel, previousPicture, nextPicture, history, description });
         zoomView = new PreviewPicture { Visible = false, Cursor = Cursors.Hand };
-        picture.Click += delegate { hoverTimer.Stop(); hoverPreview = !hoverPreview && picture.Image != null; updateHoverState(); };
+        picture.Click += delegate { picture.Focus(); hoverTimer.Stop(); hoverPreview = !hoverPreview && picture.Image != null; updateHoverState(); };
         picture.KeyDown += PreviewKey;
         picture.MouseEnter += delegate { if (!installing && !utilityBusy) hoverTimer.Start(); };
         picture.MouseLeave += CheckPreviewHover;
-        zoomView.MouseMove += CheckPreviewHover;
+        // A window that appears under a still pointer gets a MouseMove, which would close a view
+        // opened with Enter or Space at once; only a move from where it opened counts.
+        Point opened = Point.Empty;
+        zoomView.VisibleChanged += delegate { opened = Cursor.Position; };
+        zoomView.MouseMove += delegate (object sender, MouseEventArgs args) { if (Cursor.Position != opened) CheckPreviewHover(sender, args); };
         zoomView.MouseLeave += LeavePreview; zoomView.Click += LeavePreview;
         historyButton.Click += delegate
         {
@@ -239,6 +243,9 @@ internal partial class SetupForm : LauncherWindow
         };
         SizeChanged += BackdropSizeChanged;
         Resize += Resized;
+        // Under Mono the enlarged view got a MouseLeave at once, over and over, while the pointer
+        // stayed, when its window was first made by the first hover; so it is made beforehand.
+        Shown += delegate { IntPtr created = zoomView.Handle; };
         Shown += FitTreeRowsOnShown; Shown += FocusModList; Shown += FindGameIfEmpty; Shown += RunRegistration;
         FormClosing += SavePreferencesOnClosing; FormClosing += BlockClosingWhileBusy;
         RescaleBackdrop();

@@ -34,6 +34,8 @@ class PreviewPicture : PictureBox
   BackColor = Color.Transparent;
   SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
  }
+ // A PictureBox is not selectable; one in the tab order takes focus, so its KeyDown runs.
+ public new bool TabStop {get {return base.TabStop;} set {base.TabStop = value; SetStyle(ControlStyles.Selectable, value);}}
  protected override void OnPaintBackground(PaintEventArgs e)
  {
   e.Graphics.Clear(LauncherTheme.Panel);

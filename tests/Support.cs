@@ -63,15 +63,15 @@ static class Support
     }
 
     /// <summary>
-    /// Posts a typed character to the control through the message queue, as a key press arrives
-    /// (Mono's XplatUI; SendKeys types nothing under Mono here).
+    /// Posts a key message (WM_KEYDOWN 0x100, WM_CHAR 0x102) to the control through the message
+    /// queue, as a key press arrives (Mono's XplatUI; SendKeys types nothing under Mono here).
     /// </summary>
-    public static void Type(Control control, char key)
+    public static void Post(Control control, int message, int key)
     {
         Assembly forms = typeof(Control).Assembly;
         Type msg = forms.GetType("System.Windows.Forms.Msg");
         forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null)
-            .Invoke(null, new object[] { control.Handle, Enum.ToObject(msg, 0x0102), (IntPtr)key, IntPtr.Zero });
+            .Invoke(null, new object[] { control.Handle, Enum.ToObject(msg, message), (IntPtr)key, IntPtr.Zero });
     }
 
     public static Button Button(Control owner, string text)

@@ -167,12 +167,16 @@ public class WindowTests
             form.Controls.OfType<ModTree>().Single().SelectedNode = Mod(form, "garmetix-sight");
             PictureBox picture = Support.Field<PictureBox>(form, "picture"), zoom = Support.Field<PictureBox>(form, "zoomView");
             Assert.Contains("Автор: GarmeTix", Support.Field<TextBox>(form, "description").Text);
-            MethodInfo key = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
-            key.Invoke(picture, new object[] { new KeyEventArgs(Keys.Return) });
-            Assert.True(zoom.Visible);
+            // Tab from the button before it reaches the picture, whose keys then reach PreviewKey.
+            form.SelectNextControl(Support.Button(form, "Що нового"), true, true, true, true);
+            Assert.True(picture.Focused);
+            Support.Post(picture, 0x0100, (int)Keys.Return);
+            Assert.True(Support.Until(() => zoom.Visible));
             Assert.Same(picture.Image, zoom.Image);
-            key.Invoke(picture, new object[] { new KeyEventArgs(Keys.Escape) });
-            Assert.False(zoom.Visible);
+            Support.Post(picture, 0x0100, (int)Keys.Escape);
+            Assert.True(Support.Until(() => !zoom.Visible));
+            Support.Post(picture, 0x0100, (int)Keys.Space);
+            Assert.True(Support.Until(() => zoom.Visible));
         }
     }
 
@@ -334,7 +338,7 @@ public class WindowTests
                 if (kind == "Проблема") Choose(Support.Field<LauncherCombo>(report, "mode"), 2);
                 input.Text = text;
                 input.Select(text.Length, 0);
-                Support.Type(input, '.');
+                Support.Post(input, 0x0102, '.');
                 Button attach = report.Controls.OfType<Button>().Single(button => button.Text.StartsWith("＋"));
                 typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(attach, new object[] {
                     new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { screenshot }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
