@@ -36,7 +36,7 @@ sealed class ChangeLogView : Panel {
       // NEW tag.
       var head = new Label { Text = "v" + title[0].Trim() + (i == 0 ? "   NEW" : ""), Font = new Font("Segoe UI", 15F, FontStyle.Bold), ForeColor = LauncherTheme.Gold, Bounds = new Rectangle(12, y, Width - 48, 32), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }; Controls.Add(head); y += 36;
       Controls.Add(new Label { Text = title.Length > 1 ? title[1].Trim().Replace(",", " •") : "", ForeColor = LauncherTheme.Muted, Font = new Font("Segoe UI", 10F), Bounds = new Rectangle(12, y, Width - 48, 24) }); y += 30;
-      foreach (string raw in p.Skip(1)) { string text = "• " + raw.Trim().TrimStart('•').Trim(); int h = TextRenderer.MeasureText(text, Font, new Size(Math.Max(100, Width - 48), 0), TextFormatFlags.WordBreak).Height + 8; Controls.Add(new Label { Text = text, Font = new Font("Segoe UI", 11F), ForeColor = LauncherTheme.Text, Bounds = new Rectangle(12, y, Width - 48, h), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }); y += h; }
+      foreach (string raw in p.Skip(1)) { string text = "• " + raw.Trim().TrimStart('•').Trim(); Font font = new Font("Segoe UI", 11F); int h = TextRenderer.MeasureText(text, font, new Size(Math.Max(100, Width - 48), 0), TextFormatFlags.WordBreak).Height + 8; Controls.Add(new Label { Text = text, Font = font, ForeColor = LauncherTheme.Text, Bounds = new Rectangle(12, y, Width - 48, h), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }); y += h; }
       Controls.Add(new Panel { BackColor = LauncherTheme.Border, Bounds = new Rectangle(12, y + 10, Math.Max(100, Width - 48), 1), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }); y += 35; } }
 }
 /// <summary>

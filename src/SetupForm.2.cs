@@ -27,6 +27,8 @@ partial class SetupForm : LauncherWindow {
         }
     }
     void ApplyCompatibility(Tuple<bool, string> result) {
+        // A warning left from the previous folder gives way to the selection count.
+        if (result.Item1 && status.Text == compatibilityMessage) status.Text = "Вибрано " + SelectedNodes().Count() + " з " + allNodes.Count;
         gameCompatible = result.Item1;
         compatibilityMessage = result.Item2;
         RefreshGameCompatibility();
@@ -68,18 +70,19 @@ partial class SetupForm : LauncherWindow {
         compatibilityRequest++;
         ApplyCompatibility(ReadCompatibility(root));
         if (!install.Enabled) throw new Exception("Supported game blocked");
-        // This edits the real version.xml. The last step writes the saved text back, but that is
-        // skipped if any check above throws.
-        File.WriteAllText(file, original.Replace("2.4.1.0", "2.5.0.0"));
-        ApplyCompatibility(ReadCompatibility(root));
-        if (install.Enabled || !status.Text.Contains("не підтримується")) throw new Exception("Unsupported game CTA enabled");
-        TreeNode first = allNodes.First();
-        first.Checked = !first.Checked;
-        FilterMods("xyz");
-        if (!status.Text.Contains("не підтримується") || install.Enabled) throw new Exception("Version warning lost after filtering");
-        FilterMods("");
-        first.Checked = false;
-        File.WriteAllText(file, original);
+        // This edits the real version.xml. The finally writes the saved text back, even if a check
+        // throws.
+        try {
+            File.WriteAllText(file, original.Replace("2.4.1.0", "2.5.0.0"));
+            ApplyCompatibility(ReadCompatibility(root));
+            if (install.Enabled || !status.Text.Contains("не підтримується")) throw new Exception("Unsupported game CTA enabled");
+            TreeNode first = allNodes.First();
+            first.Checked = !first.Checked;
+            FilterMods("xyz");
+            if (!status.Text.Contains("не підтримується") || install.Enabled) throw new Exception("Version warning lost after filtering");
+            FilterMods("");
+            first.Checked = false;
+        } finally { File.WriteAllText(file, original); }
         ApplyCompatibility(ReadCompatibility(root));
         if (!install.Enabled) throw new Exception("Supported game not restored");
     }
@@ -144,7 +147,7 @@ partial class SetupForm : LauncherWindow {
                 panel.Top = -(int)(panel.Height * eased);
                 // Forces a repaint on every tick so the slide is visible between timer events.
                 Update();
-                if (e >= 1) { slide.Stop(); slide.Dispose(); panel.Hide(); panel.Top = 0; panel.Dock = DockStyle.Fill; }
+                if (e >= 1) { slide.Stop(); slide.Dispose(); panel.Hide(); panel.Top = 0; panel.Dock = DockStyle.Fill; RefreshGameCompatibility(); }
             };
             slide.Start();
         } else if (updatePanel != null) updatePanel.Hide();
@@ -192,10 +195,10 @@ partial class SetupForm : LauncherWindow {
                 : (string)((XElement)node.Tag).Attribute("preset") == "true");
     }
     /// <summary>
-    /// This compares against 0.0.45 by Major and Minor. For example, "0.42" counts as recent, while
-    /// "0.41", "0.46" and "1.45" do not.
+    /// This compares against 0.0.45, written 0.45, by Major and Minor. For example, "0.42" counts as
+    /// recent, while "0.41", "0.46" and "1.45" do not.
     /// </summary>
-    static bool RecentVersion(string value) { Version version, build; return Version.TryParse(value, out version) && Version.TryParse("0.0.45", out build) && version.Major == build.Major && build.Minor >= version.Minor && build.Minor - version.Minor <= 3; }
+    static bool RecentVersion(string value) { Version version, build; return Version.TryParse(value, out version) && Version.TryParse("0.45", out build) && version.Major == build.Major && build.Minor >= version.Minor && build.Minor - version.Minor <= 3; }
     /// <summary>
     /// A valid date takes precedence: it must fall within the last 14 days and not in the future.
     /// The version is used only when the date is missing or can't be parsed.

@@ -30,7 +30,7 @@ internal partial class SetupForm : LauncherWindow
             if(button.Bottom>ClientSize.Height || button.Right>ClientSize.Width) throw new Exception("Compact action outside viewport: "+button.Text);
         var search=Controls.OfType<HintTextBox>().Single();
         // Overlap is tested whichever of the search box and the list sits higher.
-        if((search.Top<list.Top ? search.Bottom>list.Top : list.Bottom>=search.Top) || picture.Bottom>picture.Parent.ClientSize.Height) throw new Exception("Compact panels overlap: list "+list.Bottom+" search "+Controls.OfType<HintTextBox>().Single().Top+" pic "+picture.Bottom+"/"+picture.Parent.ClientSize.Height);
+        if((search.Top<list.Top ? search.Bottom>list.Top : list.Bottom>search.Top) || picture.Bottom>picture.Parent.ClientSize.Height) throw new Exception("Compact panels overlap: list "+list.Bottom+" search "+Controls.OfType<HintTextBox>().Single().Top+" pic "+picture.Bottom+"/"+picture.Parent.ClientSize.Height);
         int fontCount=layoutFonts.Count; var shellTitle=Controls.Cast<Control>().First(control=>Equals(control.Tag,"main-title")); var oldFont=shellTitle.Font;
         for(int i=0;i<500;i++) updateLayout();
         // 500 layout passes must not add cached fonts or replace the title's Font instance.

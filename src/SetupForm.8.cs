@@ -176,7 +176,7 @@ internal partial class SetupForm : LauncherWindow
             var backupRoot=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Renrenor-Modpack","CacheBackups");
             string backup=await RunUtilityAsync("Створюю резервну копію та очищаю кеш…",()=>GameCache.BackupAndClear(profile,backupRoot));
             status.Text=backup==null?"Кеш уже порожній.":"Кеш очищено. Резервну копію збережено.";
-            LauncherNotice.ShowNotice("Кеш очищено.\r\n\r\nРезервна копія:\r\n"+backup,"Готово",this);
+            LauncherNotice.ShowNotice(backup==null?"Кеш уже порожній.":"Кеш очищено.\r\n\r\nРезервна копія:\r\n"+backup,"Готово",this);
         }
         catch(Exception ex){LauncherNotice.ShowNotice(ex.Message,"Кеш не очищено",this);}
     }

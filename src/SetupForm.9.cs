@@ -81,13 +81,7 @@ internal partial class SetupForm
 
                 string logPath = await Task.Run(() => Engine.Install(gameRoot, ids, cleanPrevious, progress));
 
-                try
-                {
-                    await Task.Run(() => Engine.VerifyInstalled(gameRoot));
-                }
-                catch (Exception)
-                {
-                }
+                await Task.Run(() => Engine.VerifyInstalled(gameRoot));
 
                 progressBar.Value = 100;
                 status.Text = "Готово. Встановлено вибраних модів: " + ids.Length;

@@ -201,6 +201,7 @@ class GameFolderDialog : LauncherWindow
   catch (IOException) {notice.Text = "Папка недоступна. Перевір шлях або вибери іншу.";}
   catch (UnauthorizedAccessException) {notice.Text = "Немає доступу до цієї папки.";}
   catch (ArgumentException) {notice.Text = "Перевір правильність шляху.";}
+  catch (NotSupportedException) {notice.Text = "Перевір правильність шляху.";}
  }
 }
 class LauncherNotice : LauncherWindow

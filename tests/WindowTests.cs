@@ -90,6 +90,7 @@ public class WindowTests
                 {
                     Support.Click(choose);
                     Assert.True(Support.Until(() => folder.Text == other && install.Enabled), status.Text);
+                    Assert.DoesNotContain("не підтримується", status.Text);
                 }
             }
         }
@@ -153,6 +154,9 @@ public class WindowTests
             Support.Click(Support.Button(form, "Скинути"));
             Assert.Equal("", search.Text);
             Assert.Equal(Mods(form).Count, shown());
+            // A mod with only a version, 0.43, is within three releases of 0.45.
+            Support.Click(Support.Button(form, "Нове й оновлене"));
+            Assert.Contains(tree.Nodes.Cast<TreeNode>().SelectMany(Flatten), node => node.Tag is XElement && (string)((XElement)node.Tag).Attribute("id") == "lazermods-sight");
         }
     }
 
