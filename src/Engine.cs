@@ -293,7 +293,7 @@ internal static class Engine
             ModpackUpdates.Test();
             AutoUpdate.Test();
             using (ProblemReportDialog dialog = new ProblemReportDialog()) { dialog.TestInput(); dialog.TestDropdowns(); }
-            // The shipped catalog's dates age, while TestNewInterface expects its newest mod to be
+            // The shipped catalog's dates age, while TestBadgesAndFilters expects its newest mod to be
             // added within the last 14 days, so the newest one is dated today in memory.
             Components.Where(c => c.Attribute("addedDate") != null).OrderByDescending(c => (string)c.Attribute("addedDate")).First()
                 .SetAttributeValue("addedDate", DateTime.Today.ToString("yyyy-MM-dd"));
@@ -314,11 +314,11 @@ internal static class Engine
                 form.Show();
                 Application.DoEvents();
                 form.TestVisuals();
-                form.TestExpertReview();
-                form.TestNextIteration();
+                form.TestFontsChangelogAndTabOrder();
+                form.TestCompactLayoutAndUtilities();
                 form.TestCounts();
                 form.TestPartsAndReset();
-                form.TestNewInterface();
+                form.TestBadgesAndFilters();
                 form.TestGroupedSelection();
                 form.TestUpdatePanel();
                 form.TestCompletion();

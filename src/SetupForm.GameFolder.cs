@@ -309,7 +309,7 @@ internal partial class SetupForm : LauncherWindow
             // Top-level groups are one point larger than nested ones.
             float size = list.Font.Size + (node.Parent != null ? 0 : 1);
             // A font is rebuilt only when its family, bold style or size differs. Size counts as
-            // equal within 0.05. Unchanged fonts are reused; TestExpertReview checks this.
+            // equal within 0.05. Unchanged fonts are reused; TestFontsChangelogAndTabOrder checks this.
             if (current == null || current.FontFamily.Name != list.Font.FontFamily.Name || !(Math.Abs(current.Size - size) < 0.05f) || current.Style != FontStyle.Bold)
             {
                 // The new font is assigned before the old one is disposed, so the node never holds
@@ -393,7 +393,7 @@ internal partial class SetupForm : LauncherWindow
     /// </summary>
     private static bool OwnEnabled(Control control) { return OwnState(control, 0x0004, "is_enabled"); }
     private static bool OwnState(Control control, int flag, string monoField) { var state = typeof(Control).GetMethod("GetState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); return state != null ? (bool)state.Invoke(control, new object[] { flag }) : (bool)typeof(Control).GetField(monoField, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(control); }
-    public void TestExpertReview()
+    public void TestFontsChangelogAndTabOrder()
     {
         TreeNode clickedMod = allNodes.First(delegate (TreeNode item) { return ((XElement)item.Tag).Elements("preview").Count() > 1; });
         list.SelectedNode = clickedMod;

@@ -13,7 +13,7 @@ using System.Xml.Linq;
 
 internal partial class SetupForm : LauncherWindow
 {
-    public void TestNextIteration()
+    public void TestCompactLayoutAndUtilities()
     {
         FilterMods("");
         var first=list.Nodes[0]; first.Collapse();
@@ -86,7 +86,7 @@ internal partial class SetupForm : LauncherWindow
       // Previewing a node must not check it.
       list.SelectedNode=first; if(first.Checked || SelectedNodes().Any()) throw new Exception("Preview must not select install");
       first.Checked=true; var category=list.Nodes.Cast<TreeNode>().Single(item=>item.Text=="Приціли");
-      // The total counts every mod in the category, so it stays the same after filtering at 81.
+      // The total counts every mod in the category, so it stays the same after filtering.
       string all="1/"+allNodes.Count(item=>(string)((XElement)item.Tag).Attribute("category")=="Приціли");
       if(GroupCount(category)!=all || install.Text!="Встановити 1 мод") throw new Exception("Selected mod counts out of sync");
       FilterMods("Реальне коло"); category=list.Nodes.Cast<TreeNode>().Single(item=>item.Text=="Приціли");
@@ -109,14 +109,14 @@ internal partial class SetupForm : LauncherWindow
         throw new Exception("Retired INQ sight mode pills shown for GarmeTix sight");
       sight.Checked=false; }
 
-    public void TestNewInterface()
+    public void TestBadgesAndFilters()
     {
         if(RecentVersion("bad") || RecentVersion("0.1.0")) throw new Exception("Badge version window failed");
         foreach(var component in components.Where(component=>component.Attribute("author")!=null))
             if(!CreditDescription(component).Contains((string)component.Attribute("author")) || ((string)component.Attribute("description")).Contains("Розробник:"))
                 throw new Exception("Author credit missing or duplicated");
         // Dates are ordered as strings, which matches date order only when all values use the
-        // yyyy-MM-dd form written at 105.
+        // yyyy-MM-dd form.
         var newest=components.Where(component=>component.Attribute("addedDate")!=null).OrderByDescending(component=>(string)component.Attribute("addedDate")).First();
         var tweaks=components.First(component=>(string)component.Attribute("id")=="tweaker-Clouds");
         if(!ModLabels(newest).Contains("Новий") || !ModLabels(tweaks).Contains("Потрібен перезапуск")) throw new Exception("New mod badges missing");
