@@ -27,7 +27,7 @@ static class Program {
             }
             if (args.Length > 0 && args[0] == "--check-updates") {
                 ModpackUpdate update = ModpackUpdates.Fetch();
-                Console.WriteLine("Catalog build: " + update.Version + "; newer: " + (update.Version > 151) + "; download: " + update.Download);
+                Console.WriteLine("Catalog build: " + update.Version + "; newer: " + (update.Version > ModpackUpdates.CurrentBuild) + "; download: " + update.Download);
                 return 0;
             }
             if (args.Length > 0 && args[0] == "--auto-update-task")
@@ -72,7 +72,7 @@ static class UpdateRunner {
                 if (args[0] == "--apply-update") {
                     form.Report(0, "Перевіряю нову версію…");
                     ModpackUpdate update = await Task.Run(delegate { return ModpackUpdates.Fetch(); });
-                    if (update.Version <= 151 || update.File == null)
+                    if (update.Version <= ModpackUpdates.CurrentBuild || update.File == null)
                         throw new Exception("Нової версії для автоматичного оновлення немає. Завантаж інсталятор з " + update.Download);
                     string target = Path.Combine(Path.GetTempPath(), "GarmeTix-Setup-" + update.Version + ".exe");
                     await Task.Run(delegate { ModpackUpdates.Download(update, target, delegate(int percent) {
@@ -110,8 +110,8 @@ sealed class UpdateProgressForm : Form {
     public UpdateProgressForm() {
         Text = "Оновлення Модпак GarmeTix"; Icon = Engine.BrandIcon();
         ClientSize = new Size(560, 150); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen; TopMost = true;
-        BackColor = Color.FromArgb(22, 25, 30);
-        Controls.Add(new Label { Text = "Модпак GarmeTix", ForeColor = Color.FromArgb(244, 207, 117), Font = new Font("Segoe UI", 15, FontStyle.Bold), Location = new Point(22, 16), AutoSize = true });
+        BackColor = LauncherTheme.Panel;
+        Controls.Add(new Label { Text = "Модпак GarmeTix", ForeColor = LauncherTheme.Gold, Font = new Font("Segoe UI", 15, FontStyle.Bold), Location = new Point(22, 16), AutoSize = true });
         text.ForeColor = Color.White; text.Font = new Font("Segoe UI", 10); text.Location = new Point(24, 58); text.Size = new Size(512, 22); Controls.Add(text);
         bar.Location = new Point(24, 92); bar.Size = new Size(512, 22); bar.Maximum = 100; Controls.Add(bar);
     }
@@ -128,7 +128,7 @@ class SplashForm : Form {
     public SplashForm() {
         Text = "Модпак GarmeTix"; Icon = Engine.BrandIcon(); ClientSize = new Size(820, 510); FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
         BackColor = Color.FromArgb(20, 23, 28); BackgroundImage = backdrop; BackgroundImageLayout = ImageLayout.Stretch;
-        Controls.Add(new Label { Text = "Модпак GarmeTix", ForeColor = Color.FromArgb(244, 207, 117), BackColor = Color.Transparent, Font = new Font("Segoe UI", 25, FontStyle.Bold), Location = new Point(30, 32), Size = new Size(500, 60) });
+        Controls.Add(new Label { Text = "Модпак GarmeTix", ForeColor = LauncherTheme.Gold, BackColor = Color.Transparent, Font = new Font("Segoe UI", 25, FontStyle.Bold), Location = new Point(30, 32), Size = new Size(500, 60) });
         Controls.Add(new Label { Text = "Вибирай моди під свій стиль гри", ForeColor = Color.White, BackColor = Color.Transparent, Font = new Font("Segoe UI", 12F), Location = new Point(33, 105), Size = new Size(480, 35) });
         timer.Interval = 1400; timer.Tick += delegate { timer.Stop(); Close(); }; Shown += delegate { timer.Start(); };
     }

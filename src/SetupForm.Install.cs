@@ -87,7 +87,7 @@ internal partial class SetupForm
                 status.Text = "Готово. Встановлено вибраних модів: " + ids.Length;
                 string details = string.Join("\r\n", components.Where((XElement c) => ids.Contains((string)c.Attribute("id"))).Select(SelectedChild));
                 // Not awaited, so the result dialog does not wait for statistics to be sent.
-                ModStats.SendAsync(151, ids);
+                ModStats.SendAsync(ModpackUpdates.CurrentBuild, ids);
                 ShowResult(ids.Length, details, logPath);
             }
             catch (UnsupportedGameVersionException gameVersion)

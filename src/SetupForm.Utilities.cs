@@ -24,8 +24,8 @@ internal partial class SetupForm : LauncherWindow
             // The form may have closed during the background fetch, so return before touching any
             // control.
             if (IsDisposed || Disposing) return;
-            // Only a version above 151 is stored as an available update.
-            if (update.Version<=151)
+            // Only a version above the current build is stored as an available update.
+            if (update.Version<=ModpackUpdates.CurrentBuild)
             {
                 if (manualUpdateRequested) LauncherNotice.ShowNotice("Новішого модпака ще немає. Після оновлення WoT дочекайся сумісної збірки. Твій вибір модів збережено.", "Оновлення модпака", this);
                 return;
