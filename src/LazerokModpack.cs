@@ -235,15 +235,15 @@ internal static class ModpackUpdates {
             file = (string)objectFile; sha256 = ((string)objectHash).ToUpperInvariant();
         }
         object display;
-        string display_version = null;
+        string displayVersion = null;
         if (values.TryGetValue("displayVersion", out display)) {
             Version parsed;
             // The value must parse as Version with at least three parts. "0.0.2" passes, but "1.2"
             // fails because its Build is -1.
             if (!(display is string) || !Version.TryParse((string)display, out parsed) || parsed.Build < 0) throw new InvalidDataException("Invalid display version");
-            display_version = (string)display;
+            displayVersion = (string)display;
         }
-        return new ModpackUpdate { Label = display_version, Version = (int)version, Notes = items.Cast<string>().ToArray(), Download = (string)download,
+        return new ModpackUpdate { Label = displayVersion, Version = (int)version, Notes = items.Cast<string>().ToArray(), Download = (string)download,
             File = file, Sha256 = sha256 };
     }
     public static ModpackUpdate Fetch() {

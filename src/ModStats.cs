@@ -38,14 +38,14 @@ internal static class ModStats
                 // |= adds TLS 1.2 and keeps protocols already enabled, because .NET 4.5 does not
                 // enable it by default.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                HttpWebRequest w = (HttpWebRequest)WebRequest.Create(Endpoint);
-                w.Method = "POST"; w.ContentType = "application/json"; w.Timeout = 8000;
-                w.AllowAutoRedirect = false; // https→http колись зняло б мовчазний захист
-                w.UserAgent = "Renrenor-Modpack/0.0.45";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Endpoint);
+                request.Method = "POST"; request.ContentType = "application/json"; request.Timeout = 8000;
+                request.AllowAutoRedirect = false; // https→http колись зняло б мовчазний захист
+                request.UserAgent = "Renrenor-Modpack/0.0.45";
                 byte[] data = Encoding.UTF8.GetBytes(body);
-                w.ContentLength = data.Length;
-                using (Stream s = w.GetRequestStream()) s.Write(data, 0, data.Length);
-                using (w.GetResponse()) { }
+                request.ContentLength = data.Length;
+                using (Stream stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
+                using (request.GetResponse()) { }
             }
             catch { } // немає мережі/блок — мовчки ігноруємо
         });
@@ -54,10 +54,10 @@ internal static class ModStats
     // Самоперевірка контракту аналітики
     public static void Test()
     {
-        string p = ModStats.Payload(151, new[] { "garmetix-sight", "../x", "garmetix-sight", null });
+        string payload = ModStats.Payload(151, new[] { "garmetix-sight", "../x", "garmetix-sight", null });
         // Key order build, then mods, must match this exact string.
-        if (p != "{\"build\":151,\"mods\":[\"garmetix-sight\"]}")
-            throw new Exception("Stats payload broken: " + p);
+        if (payload != "{\"build\":151,\"mods\":[\"garmetix-sight\"]}")
+            throw new Exception("Stats payload broken: " + payload);
         if (!ModStats.Endpoint.StartsWith("https://")) throw new Exception("Stats endpoint must be https");
     }
 }

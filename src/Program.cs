@@ -211,7 +211,7 @@ class ModTree : TreeView {
                 Focus();
                 return;
             }
-            if (ToggleAt(new Point((short)(lp & 0xFFFF), (short)(lp >> 16)))) { Focus(); return; }
+            if (ToggleAt(p)) { Focus(); return; }
         }
         base.WndProc(ref message);
     }

@@ -28,8 +28,8 @@ internal static class RemoteFiles
     public static string HashFile(string path)
     {
         using (SHA256 sha = SHA256.Create())
-        using (FileStream s = File.OpenRead(path))
-            return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "");
+        using (FileStream file = File.OpenRead(path))
+            return BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "");
     }
 
     public static string Fetch(string url, string sha256, Action<long, long> progress, long expectedSize = 0L)
@@ -61,18 +61,18 @@ internal static class RemoteFiles
             int redirects = 0;
             while (true)
             {
-                HttpWebRequest w = (HttpWebRequest)WebRequest.Create(current);
-                w.Timeout = 30000;
-                w.ReadWriteTimeout = 120000;
-                w.AllowAutoRedirect = false;
-                w.UserAgent = "Renrenor-Modpack/0.0.45";
-                HttpWebResponse resp = (HttpWebResponse)w.GetResponse();
-                int status = (int)resp.StatusCode;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(current);
+                request.Timeout = 30000;
+                request.ReadWriteTimeout = 120000;
+                request.AllowAutoRedirect = false;
+                request.UserAgent = "Renrenor-Modpack/0.0.45";
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                int status = (int)response.StatusCode;
                 if (status >= 300 && status < 400)
                 {
-                    string location = resp.Headers["Location"];
+                    string location = response.Headers["Location"];
                     // Closed before the next request so its connection is released.
-                    resp.Close();
+                    response.Close();
                     Uri next;
                     // At most 5 redirects are followed. A relative Location resolves against the
                     // current URL before its host is checked.
@@ -82,24 +82,24 @@ internal static class RemoteFiles
                 }
                 else
                 {
-                    final = resp;
+                    final = response;
                     break;
                 }
                 redirects++;
             }
 
-            using (HttpWebResponse r = final)
+            using (HttpWebResponse response = final)
             {
                 // Re-checks the final URL. Any status other than 200, such as 206, is rejected.
-                if (r.StatusCode != HttpStatusCode.OK || !TrustedHost(r.ResponseUri))
-                    throw new InvalidDataException("Неочікуване джерело файлу: " + r.ResponseUri.Host);
-                long total = r.ContentLength;
+                if (response.StatusCode != HttpStatusCode.OK || !TrustedHost(response.ResponseUri))
+                    throw new InvalidDataException("Неочікуване джерело файлу: " + response.ResponseUri.Host);
+                long total = response.ContentLength;
                 long done = 0L;
                 // ContentLength is -1 when unknown, so this catches only declared oversizes and
                 // progress gets -1 as total; the per-read check enforces the limit either way.
                 if (total > limit)
                     throw new InvalidDataException("Файл завеликий: " + url);
-                using (Stream input = r.GetResponseStream())
+                using (Stream input = response.GetResponseStream())
                 using (FileStream output = File.Create(part))
                 using (SHA256 sha = SHA256.Create())
                 {

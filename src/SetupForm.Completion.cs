@@ -57,16 +57,16 @@ internal partial class SetupForm : LauncherWindow {
         // Each available exclusive group can contribute only one checked member, so it removes
         // count − 1 from the expected total. The "hangman-hangar" group removes all its members.
         // For example, a group of 3 subtracts 2, while a hangman-hangar group of 3 subtracts 3.
-        int initiallyUnavailableOverlaps = components
+        int exclusiveOverlaps = components
             .Where(c => c.Attribute("exclusive") != null && (string)c.Attribute("unavailable") != "true")
             .GroupBy(c => (string)c.Attribute("exclusive"))
             .Sum(g => g.Key == "hangman-hangar" ? g.Count() : g.Count() - 1);
         // This is a lower bound only, so extra selections pass. The message lists at most 8
         // missing ids.
-        if (initiallySelected < components.Count(c => (string)c.Attribute("unavailable") != "true") - initiallyUnavailableOverlaps)
+        if (initiallySelected < components.Count(c => (string)c.Attribute("unavailable") != "true") - exclusiveOverlaps)
             throw new Exception("Select-all count failed: chosen " + initiallySelected +
                 " expected " + (components.Count(c => (string)c.Attribute("unavailable") != "true") -
-                initiallyUnavailableOverlaps) + " missing " +
+                exclusiveOverlaps) + " missing " +
                 string.Join(",", components.Where(c => (string)c.Attribute("unavailable") != "true")
                     .Select(c => (string)c.Attribute("id"))
                     .Except(SelectedNodes().Select(n => (string)((XElement)n.Tag).Attribute("id"))).Take(8)) + " ");

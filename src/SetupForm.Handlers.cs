@@ -20,16 +20,16 @@ internal partial class SetupForm : LauncherWindow {
             || !completion.Controls.OfType<Button>().Any(button => Equals(button.Tag, "miner-link")) || !completion.Controls.OfType<Label>().Any(label => label.Text == "✓ Модпак встановлено")) throw new Exception("Combined completion missing");
     }
 
-    void BackdropChanged(object param0, EventArgs param1) {
-        this.RescaleBackdrop();
+    void BackdropChanged(object sender, EventArgs args) {
+        RescaleBackdrop();
     }
 
-    void BackdropSizeChanged(object param0, EventArgs param1) {
-        this.RescaleBackdrop();
+    void BackdropSizeChanged(object sender, EventArgs args) {
+        RescaleBackdrop();
     }
 
-    void BrowseGameClick(object param0, EventArgs param1) {
-        this.FindGame(true);
+    void BrowseGameClick(object sender, EventArgs args) {
+        FindGame(true);
     }
 
     static void CancelUnavailableCheck(object sender, TreeViewCancelEventArgs args) {
@@ -123,7 +123,7 @@ internal partial class SetupForm : LauncherWindow {
         TextRenderer.DrawText(args.Graphics, args.Node.Text, font, row, color, backColor, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
     }
 
-    void PreviousPreviewClick(object param0, EventArgs param1) {
+    void PreviousPreviewClick(object sender, EventArgs args) {
         if (previews.Count != 0) {
             // Adding Count - 1 before the modulo keeps the index non-negative. For example, index
             // 0 with 3 previews wraps to 2.
@@ -132,14 +132,14 @@ internal partial class SetupForm : LauncherWindow {
         }
     }
 
-    void NextPreviewClick(object param0, EventArgs param1) {
+    void NextPreviewClick(object sender, EventArgs args) {
         if (previews.Count != 0) {
             previewIndex = (previewIndex + 1) % previews.Count;
             ShowPicture();
         }
     }
 
-    void ModSelected(object param0, TreeViewEventArgs param1) {
+    void ModSelected(object sender, TreeViewEventArgs args) {
         XElement c = list.SelectedNode == null ? null : list.SelectedNode.Tag as XElement;
         if (c != null) {
             // A component without a description shows only its name.
@@ -155,12 +155,12 @@ internal partial class SetupForm : LauncherWindow {
 
     // A filter leaves nodes out of the tree, and their changes raise no AfterCheck, so the
     // filtered list and the counts are rebuilt here.
-    void PresetClick(object param0, EventArgs param1) {
+    void PresetClick(object sender, EventArgs args) {
         ApplyPreset();
         if (filteringActive) FilterMods(searchQuery);
     }
 
-    void ClearSelectionClick(object param0, EventArgs param1) {
+    void ClearSelectionClick(object sender, EventArgs args) {
         foreach (TreeNode n in allNodes) n.Checked = false;
         if (filteringActive) FilterMods(searchQuery);
     }
@@ -240,28 +240,28 @@ internal partial class SetupForm : LauncherWindow {
         return TextRenderer.MeasureText(n.Text, n.NodeFont ?? list.Font).Width + (n.Tag == null ? 65 : 90);
     }
 
-    void FitTreeRowsOnChange(object param0, EventArgs param1) {
+    void FitTreeRowsOnChange(object sender, EventArgs args) {
         FitTreeRows();
     }
 
-    void FitTreeRowsOnShown(object param0, EventArgs param1) {
+    void FitTreeRowsOnShown(object sender, EventArgs args) {
         FitTreeRows();
     }
 
-    void FitTreeRowsOnResize(object param0, EventArgs param1) {
+    void FitTreeRowsOnResize(object sender, EventArgs args) {
         FitTreeRows();
     }
 
-    void AutoFindGame(object param0, EventArgs param1) {
-        this.FindGame(false);
+    void AutoFindGame(object sender, EventArgs args) {
+        FindGame(false);
     }
 
-    void FindGameIfEmpty(object param0, EventArgs param1) {
-        if (string.IsNullOrWhiteSpace(folder.Text)) this.FindGame(false);
+    void FindGameIfEmpty(object sender, EventArgs args) {
+        if (string.IsNullOrWhiteSpace(folder.Text)) FindGame(false);
     }
 
-    void SavePreferencesOnClosing(object param0, FormClosingEventArgs param1) {
-        this.SavePreferences();
+    void SavePreferencesOnClosing(object sender, FormClosingEventArgs args) {
+        SavePreferences();
     }
 
     void BlockClosingWhileBusy(object sender, FormClosingEventArgs args) {
@@ -269,11 +269,11 @@ internal partial class SetupForm : LauncherWindow {
         if (installing || utilityBusy) { args.Cancel = true; status.Text = "Дочекайся завершення поточної операції."; }
     }
 
-    void ExportLogsClick(object param0, EventArgs param1) {
-        this.BugReportAsync();
+    void ExportLogsClick(object sender, EventArgs args) {
+        BugReportAsync();
     }
 
-    void FocusModList(object param0, EventArgs param1) {
+    void FocusModList(object sender, EventArgs args) {
         // Clearing the selection in the folder box stops its text from staying highlighted while
         // focus moves to the list.
         folder.Select(0, 0);
@@ -281,36 +281,36 @@ internal partial class SetupForm : LauncherWindow {
         Invalidate();
     }
 
-    void InvalidateOnChange(object param0, EventArgs param1) {
+    void InvalidateOnChange(object sender, EventArgs args) {
         Invalidate();
     }
 
-    void InvalidateOnResize(object param0, EventArgs param1) {
-        this.Invalidate();
+    void InvalidateOnResize(object sender, EventArgs args) {
+        Invalidate();
     }
 
     static bool IsRecentComponent(XElement component) {
         return IsRecent(component, "added") || IsRecent(component, "updated");
     }
 
-    void ClearCacheClick(object param0, EventArgs param1) {
-        this.ClearGameCacheAsync();
+    void ClearCacheClick(object sender, EventArgs args) {
+        ClearGameCacheAsync();
     }
 
-    void FindGameClick(object param0, EventArgs param1) {
-        this.FindGame(true);
+    void FindGameClick(object sender, EventArgs args) {
+        FindGame(true);
     }
 
-    void PresetButtonClick(object param0, EventArgs param1) {
+    void PresetButtonClick(object sender, EventArgs args) {
         ApplyPreset();
     }
 
-    void ClearButtonClick(object param0, EventArgs param1) {
+    void ClearButtonClick(object sender, EventArgs args) {
         foreach (TreeNode n in allNodes) n.Checked = false;
     }
 
-    void ClearCacheButtonClick(object param0, EventArgs param1) {
-        this.ClearGameCacheAsync();
+    void ClearCacheButtonClick(object sender, EventArgs args) {
+        ClearGameCacheAsync();
     }
 
     static Control SameControl(Control control) {
@@ -337,7 +337,7 @@ internal partial class SetupForm : LauncherWindow {
         return control.Anchor;
     }
 
-    void HoverTimerTick(object param0, EventArgs param1) {
+    void HoverTimerTick(object sender, EventArgs args) {
         hoverTimer.Stop();
         hoverPreview = false;
         updateHoverState();

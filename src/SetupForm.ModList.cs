@@ -115,14 +115,13 @@ partial class SetupForm : LauncherWindow {
         LauncherTheme.Button(download, true);
         download.Click += (sender, args) => OpenLink(release.Download);
         layout.Controls.Add(download, 0, 2);
-        LauncherButton continue_ = new LauncherButton { Text = "Пізніше — до вибору модів", Dock = DockStyle.Fill, Margin = new Padding(240, 10, 240, 10) };
-        LauncherTheme.Button(continue_, false);
-        Action close = CloseUpdatePanel;
-        continue_.Click += (sender, args) => close();
-        continue_.KeyDown += (sender, args) => { if (args.KeyCode == Keys.Escape) { close(); args.Handled = true; } };
-        layout.Controls.Add(continue_, 0, 3);
-        // Focus goes to the continue button so its Escape handler can receive keys.
-        if (continue_.CanSelect) continue_.Focus();
+        LauncherButton later = new LauncherButton { Text = "Пізніше — до вибору модів", Dock = DockStyle.Fill, Margin = new Padding(240, 10, 240, 10) };
+        LauncherTheme.Button(later, false);
+        later.Click += (sender, args) => CloseUpdatePanel();
+        later.KeyDown += (sender, args) => { if (args.KeyCode == Keys.Escape) { CloseUpdatePanel(); args.Handled = true; } };
+        layout.Controls.Add(later, 0, 3);
+        // Focus goes to the "later" button so its Escape handler can receive keys.
+        if (later.CanSelect) later.Focus();
     }
     void CloseUpdatePanel() {
         // The panel slides only when the window has a handle and animations are allowed. Otherwise

@@ -45,9 +45,9 @@ internal partial class SetupForm : LauncherWindow
 	}
 
 	void LeavePreview(object sender, EventArgs args) { hoverTimer.Stop(); hoverPreview = false; updateHoverState(); }
-	void LaunchSelectionChanged(object sender, EventArgs args) { ScheduleCompatibility(); }
-	void RefreshGameCompatibilityManually(object sender, EventArgs args) { if (!gameCompatible) CheckForUpdateAsync(true); }
-	void RunRegistration(object sender, EventArgs args) { CheckForUpdateAsync(false); ScheduleCompatibility(); }
+	void FolderChanged(object sender, EventArgs args) { ScheduleCompatibility(); }
+	void CheckUpdatesFromStatus(object sender, EventArgs args) { if (!gameCompatible) CheckForUpdateAsync(true); }
+	void StartChecks(object sender, EventArgs args) { CheckForUpdateAsync(false); ScheduleCompatibility(); }
 
 	static ModpackUpdate FetchManualUpdate()
 	{

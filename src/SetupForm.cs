@@ -86,7 +86,7 @@ internal partial class SetupForm : LauncherWindow
         var logo = new BrandPicture { Image = brandLogo };
         var title = new Label { Text = "Модпак GarmeTix", Tag = "main-title", ForeColor = LauncherTheme.Gold, BackColor = Color.Transparent, AutoEllipsis = true };
         folder = new TextBox { BackColor = LauncherTheme.Secondary, ForeColor = LauncherTheme.Text, BorderStyle = BorderStyle.FixedSingle, TabIndex = 1 };
-        folder.TextChanged += LaunchSelectionChanged;
+        folder.TextChanged += FolderChanged;
         var gameButton = new LauncherButton { Text = "Вибрати клієнт", AccessibleName = "Вибрати клієнт гри", TabIndex = 0 };
         LauncherTheme.Button(gameButton, false);
         gameButton.Click += BrowseGameClick;
@@ -166,7 +166,7 @@ internal partial class SetupForm : LauncherWindow
         LauncherTheme.Button(install, true);
         install.Click += OnInstall;
         status = new Label { ForeColor = LauncherTheme.Muted, BackColor = Color.Transparent, AutoEllipsis = true };
-        status.Click += RefreshGameCompatibilityManually;
+        status.Click += CheckUpdatesFromStatus;
         progressBar = new LauncherProgress { Visible = false };
         completion = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = LauncherTheme.Background };
         Controls.AddRange(new Control[] { zoomView, completion, logo, title, folder, gameButton, search, selectedFilter, recentFilter, resetFilters, emptyMods, list, preset, clear, historyButton, card, cache, cleanToggle, report, install, status, progressBar });
@@ -246,7 +246,7 @@ internal partial class SetupForm : LauncherWindow
         // Under Mono the enlarged view got a MouseLeave at once, over and over, while the pointer
         // stayed, when its window was first made by the first hover; so it is made beforehand.
         Shown += delegate { IntPtr created = zoomView.Handle; };
-        Shown += FitTreeRowsOnShown; Shown += FocusModList; Shown += FindGameIfEmpty; Shown += RunRegistration;
+        Shown += FitTreeRowsOnShown; Shown += FocusModList; Shown += FindGameIfEmpty; Shown += StartChecks;
         FormClosing += SavePreferencesOnClosing; FormClosing += BlockClosingWhileBusy;
         RescaleBackdrop();
         updateLayout();
