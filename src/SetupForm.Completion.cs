@@ -173,11 +173,11 @@ internal partial class SetupForm : LauncherWindow {
         completion.BringToFront();
         completion.Controls.Add(new Label {
             Text = title, ForeColor = Color.FromArgb(246,215,139),
-            Font = new System.Drawing.Font("Segoe UI", 24, FontStyle.Bold), Location = new Point(28, 24), Size = new Size(1000, 55)
+            Font = new Font("Segoe UI", 24, FontStyle.Bold), Location = new Point(28, 24), Size = new Size(1000, 55)
         });
         completion.Controls.Add(new Label {
             Text = subtitle, ForeColor = Color.White,
-            Font = new System.Drawing.Font("Segoe UI", 12), Location = new Point(30, 85), Size = new Size(1000, 55)
+            Font = new Font("Segoe UI", 12), Location = new Point(30, 85), Size = new Size(1000, 55)
         });
     }
 
@@ -187,7 +187,7 @@ internal partial class SetupForm : LauncherWindow {
             Text = title, Location = new Point(x, y), Size = new Size(width, 44),
             FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(246,199,75),
             ForeColor = Color.FromArgb(24,26,31),
-            Font = new System.Drawing.Font("Segoe UI", 11, FontStyle.Bold)
+            Font = new Font("Segoe UI", 11, FontStyle.Bold)
         };
         LauncherTheme.Button(button, true);
         button.Click += delegate { action(); };
@@ -223,13 +223,13 @@ internal partial class SetupForm : LauncherWindow {
         completion.Controls.Add(new Label {
             Text = "Дякую, що користуєшся Renrenor",
             ForeColor = Color.FromArgb(246,215,139), BackColor = Color.Transparent,
-            Font = new System.Drawing.Font("Segoe UI", 18, FontStyle.Bold), Location = new Point(30, 140),
+            Font = new Font("Segoe UI", 18, FontStyle.Bold), Location = new Point(30, 140),
             Size = new Size(completion.Width - 60, 45)
         });
         completion.Controls.Add(new Label {
             Text = "Підтримай розвиток модпака або завітай на стрім.\r\n" +
                 "Разом робимо гру комфортнішою та цікавішою!",
-            ForeColor = Color.FromArgb(227,227,229), BackColor = Color.Transparent, Font = new System.Drawing.Font("Segoe UI", 12),
+            ForeColor = Color.FromArgb(227,227,229), BackColor = Color.Transparent, Font = new Font("Segoe UI", 12),
             Location = new Point(30, 190), Size = new Size(completion.Width - 60, 60)
         });
         var support = new LauncherCard {
@@ -248,7 +248,7 @@ internal partial class SetupForm : LauncherWindow {
         support.Controls.Add(donateButton);
         support.Controls.Add(new Label {
             Text = "Буду вдячний за кожну гривню!\r\nТвоя підтримка допомагає розвивати модпак.",
-            ForeColor = LauncherTheme.Hover, BackColor = Color.Transparent, Font = new System.Drawing.Font("Segoe UI", 12),
+            ForeColor = LauncherTheme.Hover, BackColor = Color.Transparent, Font = new Font("Segoe UI", 12),
             Location = new Point(375, 12), Size = new Size(support.Width - 390, 48),
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
         });
@@ -278,7 +278,7 @@ internal partial class SetupForm : LauncherWindow {
         completion.Controls.Add(new Label {
             Text = "Виникла проблема? Збережи логи перед повторним запуском гри.",
             ForeColor = LauncherTheme.Muted, BackColor = Color.Transparent,
-            Font = new System.Drawing.Font("Segoe UI", 10), Location = new Point(30, 459),
+            Font = new Font("Segoe UI", 10), Location = new Point(30, 459),
             Size = new Size(completion.Width - 60, 27)
         });
         // A minimum of 666 keeps the bottom row, placed at height − 60, below the details box,
@@ -288,7 +288,7 @@ internal partial class SetupForm : LauncherWindow {
             Tag = "completion-details",
             Text = names + "\r\n\r\nРезервна копія:\r\n" + backup, Multiline = true, ReadOnly = true,
             ScrollBars = ScrollBars.Vertical, BackColor = Color.FromArgb(26,29,35), ForeColor = Color.White,
-            Font = new System.Drawing.Font("Segoe UI", 11), Bounds = new Rectangle(30, 140, completion.Width - 60,
+            Font = new Font("Segoe UI", 11), Bounds = new Rectangle(30, 140, completion.Width - 60,
                 viewportHeight - 225),
             Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, Visible = false
         };
@@ -307,7 +307,7 @@ internal partial class SetupForm : LauncherWindow {
         StyleChannel(logs, LauncherTheme.Muted);
         completion.Controls.Add(new Label {
             Tag = "logs-help", Text = "Для проблем\r\nта ідей",
-            ForeColor = LauncherTheme.Muted, Font = new System.Drawing.Font("Segoe UI", 10), Location = new Point(535, viewportHeight - 56), Size = new Size(210, 44),
+            ForeColor = LauncherTheme.Muted, Font = new Font("Segoe UI", 10), Location = new Point(535, viewportHeight - 56), Size = new Size(210, 44),
             Anchor = AnchorStyles.Top | AnchorStyles.Left
         });
         var done = CompletionButton("✓  Завершити", completion.Width - 230, viewportHeight - 60,
@@ -342,13 +342,13 @@ internal partial class SetupForm : LauncherWindow {
     /// Dispose. Invariant formatting keeps keys stable across locales, for example "Segoe
     /// UI:9.5:Bold".
     /// </summary>
-    System.Drawing.Font LayoutFont(FontFamily family, float size, FontStyle style)
+    Font LayoutFont(FontFamily family, float size, FontStyle style)
     {
         var key = family.Name + ":" + size.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + style;
-        System.Drawing.Font font;
+        Font font;
         if (!layoutFonts.TryGetValue(key, out font))
         {
-            font = new System.Drawing.Font(family, size, style);
+            font = new Font(family, size, style);
             layoutFonts.Add(key, font);
         }
         return font;

@@ -232,7 +232,7 @@ class LauncherCombo : LauncherButton
  int selected = -1;
  EventHandler selectionChanged;
  ToolStripDropDown activePopup;
- protected override System.Windows.Forms.AccessibleObject CreateAccessibilityInstance() {return new ComboAccessible(this);}
+ protected override AccessibleObject CreateAccessibilityInstance() {return new ComboAccessible(this);}
  sealed class ComboAccessible : Control.ControlAccessibleObject
  {
   readonly LauncherCombo owner;
