@@ -85,7 +85,7 @@ internal partial class SetupForm
 
                 progressBar.Value = 100;
                 status.Text = "Готово. Встановлено вибраних модів: " + ids.Length;
-                string details = string.Join("\r\n", components.Where((XElement c) => ids.Contains((string)c.Attribute("id"))).Select(SelectedChild));
+                string details = string.Join("\r\n", components.Where((XElement c) => ids.Contains((string)c.Attribute("id"))).Select(BulletedName));
                 // Not awaited, so the result dialog does not wait for statistics to be sent.
                 ModStats.SendAsync(ModpackUpdates.CurrentBuild, ids);
                 ShowResult(ids.Length, details, logPath);

@@ -63,5 +63,5 @@ internal partial class SetupForm : LauncherWindow
 	/// </summary>
 	static string NodeId(TreeNode n) { return (string)((XElement)n.Tag).Attribute("id"); }
 	void RunUpdate(Tuple<int, string> update) { progressBar.Value = update.Item1; status.Text = update.Item2; }
-	static string SelectedChild(XElement c) { return "• " + (string)c.Attribute("name"); }
+	static string BulletedName(XElement c) { return "• " + (string)c.Attribute("name"); }
 }
