@@ -127,7 +127,7 @@ public class CommandTests
     public void SelfTestPassesAndWritesThePreviews()
     {
         Support.Catalog(151);
-        string folder = AppDomain.CurrentDomain.BaseDirectory, output;
+        string folder = Path.GetDirectoryName(Support.Program), output;
         foreach (string png in Directory.GetFiles(folder, "installer-*.png")) File.Delete(png);
         Assert.Equal(0, Support.Wait(Support.Run("--self-test"), out output, 300));
         Assert.Equal(new[] { "installer-compact-preview.png", "installer-hover-preview.png", "installer-inline-changelog-preview.png", "installer-update-preview.png" },

@@ -16,8 +16,10 @@ using Xunit;
 /// </summary>
 static class Support
 {
-    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
-    public static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.exe");
+    // The tests run in the runner's own AppDomain (tests/run.sh), whose base is the runner's folder.
+    static readonly string Folder = Path.GetDirectoryName(typeof(Support).Assembly.Location);
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(Folder, "..", "..", "..", "..", "stubs"));
+    public static readonly string Program = Path.Combine(Folder, "Program.exe");
     public static string Posts { get { return Path.Combine(Stubs, ".state", "posts.log"); } }
     static string CatalogFile { get { return Path.Combine(Stubs, "www", "renrenor", "wot-drops-miner-updates", "main", "modpack-version.json"); } }
     public static string Installer { get { return Path.Combine(Stubs, "www", "renrenor", "wot-drops-miner-updates", "releases", "download", "modpack-0.0.46", "Renrenor-Modpack-Setup-2.4.1-0.0.46.exe"); } }

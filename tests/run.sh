@@ -15,9 +15,10 @@ export HOME="$work/home" PATH="$root/stubs:$PATH" MONO_IOMAP=all SCHTASKS_DIR="$
 mkdir -p "$HOME"
 cert-sync --quiet --user stubs/.state/ca.crt
 # -noreset: Xvfb resets when its last client leaves, and a window opened during that reset
-# finds no display.
+# finds no display. -appdomains denied: Mono could hang unloading the tests' AppDomain at the end
+# (a thread abort caught the timer thread mid-sort).
 set +e
-xvfb-run -a -s "-screen 0 1600x1000x24 -noreset" mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none -noshadow | tee "$work/tests.log"
+xvfb-run -a -s "-screen 0 1600x1000x24 -noreset" mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none -noshadow -appdomains denied | tee "$work/tests.log"
 code=${PIPESTATUS[0]}
 set -e
 sed -nE 's/.*Total: ([0-9]+), Errors: [0-9]+, Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3/p' "$work/tests.log" | tail -1 | { read total failed skipped; echo "$((total - failed - skipped)) passed, $failed failed"; }
